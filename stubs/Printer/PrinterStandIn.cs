@@ -9,7 +9,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace PrinterStub
 {
@@ -31,7 +30,7 @@ namespace PrinterStub
             _log = log;
             _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
-            Task.Run(AcceptLoop);
+            new Thread(AcceptLoop) { IsBackground = true }.Start();
         }
 
         public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
@@ -88,14 +87,14 @@ namespace PrinterStub
             _current?.Dispose();
         }
 
-        private async Task AcceptLoop()
+        private void AcceptLoop()
         {
             while (true)
             {
                 TcpClient client;
                 try
                 {
-                    client = await _listener.AcceptTcpClientAsync();
+                    client = _listener.AcceptTcpClient();
                 }
                 catch (Exception)
                 {
@@ -103,11 +102,11 @@ namespace PrinterStub
                 }
                 _current = client.GetStream();
                 _log.WriteLine("connected");
-                _ = Task.Run(() => Serve(client));
+                new Thread(() => Serve(client)) { IsBackground = true }.Start();
             }
         }
 
-        private async Task Serve(TcpClient client)
+        private void Serve(TcpClient client)
         {
             NetworkStream stream = client.GetStream();
             List<byte> pending = new List<byte>();
@@ -115,7 +114,7 @@ namespace PrinterStub
             try
             {
                 int count;
-                while ((count = await stream.ReadAsync(chunk, 0, chunk.Length)) > 0)
+                while ((count = stream.Read(chunk, 0, chunk.Length)) > 0)
                 {
                     lock (_received) _received.AddRange(new ArraySegment<byte>(chunk, 0, count));
                     _log.WriteLine("recv " + Render(chunk, count));

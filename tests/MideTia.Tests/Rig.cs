@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -44,8 +46,9 @@ namespace MideTia.Tests
         public string Settle()
         {
             int count = -1;
-            for (int i = 0; i < 100 && count != Printer.Received.Length; i++)
+            for (int quiet = 0, i = 0; quiet < 3 && i < 100; i++)
             {
+                quiet = count == Printer.Received.Length ? quiet + 1 : 0;
                 count = Printer.Received.Length;
                 Thread.Sleep(100);
             }
@@ -63,6 +66,16 @@ namespace MideTia.Tests
         }
 
         public static string Hex(byte[] data) => BitConverter.ToString(data);
+
+        /// <summary>A loopback port that nobody listens on.</summary>
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
 
         public static string Hex(string text) => Hex(Encoding.UTF8.GetBytes(text));
 

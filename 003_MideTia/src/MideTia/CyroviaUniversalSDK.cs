@@ -1544,9 +1544,10 @@ namespace MideTia
                 _DataReaderObject = new DataReader(_Socket.InputStream);
                 _DataReaderObject.InputStreamOptions = InputStreamOptions.Partial;
 
-                // The block-reading variant asks for at most 4 bytes and passes back only the
-                // bytes actually received. A callback is made only when at least one byte arrived.
-                uint tmp = await _DataReaderObject.LoadAsync(4);
+                // The block-reading variant asks for at most 48 bytes, the size its callers read,
+                // and passes back only the bytes actually received. A callback is made only when
+                // at least one byte arrived.
+                uint tmp = await _DataReaderObject.LoadAsync(48);
                 uint bytesRead = tmp;
 
                 if (0 < bytesRead)
@@ -1786,7 +1787,7 @@ namespace MideTia
             {
                 MessageDialog dialog = new MessageDialog("Error: " + exception.Message);
                 dialog.ShowAsync();
-                await SelleNex.saveLogMsg(dialog.ToString());
+                await SelleNex.saveLogMsg("Error: " + exception.Message);
 
                 if (_Socket != null)
                 {
@@ -1838,16 +1839,17 @@ namespace MideTia
                 writeData[1] = 0x49;
                 writeData[2] = 0x43;
                 // Up to two requests are made, stopping once the callback has delivered a
-                // non-empty reply.
+                // non-empty reply. Each reply is waited for, up to a second.
                 while ((storeDataLen == 0) && (2 > retryCnt))
                 {
-                    ReadFromPrinterAsync((readData) =>
+                    Task<int> readTask = ReadFromPrinterAsync((readData) =>
                     {
                         getTemp = readData;
                         storeDataLen = getTemp.Length;
                     });
                     Task.Delay(50);
                     WriteToPrinter(writeData);
+                    readTask.Wait(1000);
                     possibleRead = getTemp;
                     Task.Delay(50);
                     retryCnt++;
