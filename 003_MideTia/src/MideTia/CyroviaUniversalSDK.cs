@@ -1121,32 +1121,34 @@ namespace MideTia
                     byte getStatus = 0;
 
                     // The read is started before the request is written so the one-byte reply is
-                    // not missed. .Result blocks this worker thread until the read returns.
-                    result = ReadFromPrinterAsync((readAct) =>
+                    // not missed. .Result then blocks this worker thread until the read returns.
+                    Task<int> readTask = ReadFromPrinterAsync((readAct) =>
                     {
                         getStatus = readAct;
-                    }).Result;
+                    });
 
                     WriteToPrinter(writeData);
+                    result = readTask.Result;
 
-                    // Several hardware states collapse into one code: cover open and paper states
-                    // give -102, low voltage gives -106, and a full receive buffer gives -300. Any
-                    // unlisted byte gives -200, which is retried.
+                    // Cover open gives bit 2 and paper out bit 1, as the page reads them. Other
+                    // states collapse into one code: the auto cutter gives -102, low voltage gives
+                    // -106, and a full receive buffer gives -300. Any unlisted byte gives -200,
+                    // which is retried.
                     switch (getStatus)
                     {
                         case 0x16:
                             return 0;
 
                         case 0x3E:
-                            return -102;
+                            return 2;
                         case 0xBE:
                             result = -102;
                             break;
 
                         case 0x36:
-                            return -102;
+                            return 1;
                         case 0xB6:
-                            return -102;
+                            return 1;
 
                         case 0x32:
                             return -106;
@@ -1181,16 +1183,18 @@ namespace MideTia
             byte[] ret = await Task.Factory.StartNew((() =>
             {
                 byte[] tmpData = new byte[0];
+                Task<int> readTask = Task.FromResult(0);
 
                 // With readLen 0 only the write is done and an empty array is returned.
                 if (readLen > 0)
                 {
-                    ReadFromPrinterAsync((readAct) =>
+                    readTask = ReadFromPrinterAsync((readAct) =>
                     {
                         tmpData = readAct;
                     }, readLen);
                 }
                 WriteToPrinter(writeData);
+                readTask.Wait();
 
                 return tmpData;
             }));
