@@ -964,7 +964,7 @@ namespace MideTia
 
             if (0 == ret)
             {
-                _Textsize = size;
+                _TextSize = size;
             }
 
             return ret;
