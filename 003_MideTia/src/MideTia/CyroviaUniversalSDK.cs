@@ -2567,8 +2567,8 @@ namespace MideTia
                 }
             }
 
-            // From here the status is 0x08 until the read finishes, fails, times out or is
-            // cancelled. Every exit path of MSRReadMain sets it back to 0.
+            // From here the status is 0x08 until the read finishes, fails or is cancelled. Every
+            // exit path of MSRReadMain sets it back to 0.
             _PrinterStatus = 0x08;
             _MsrTrack1 = false;
             _MsrTrack2 = false;
@@ -2630,19 +2630,18 @@ namespace MideTia
             int ret = await Task.Factory.StartNew((Func<Task<int>>)(async () =>
             {
                 byte[] tmpData = null;
-                byte[] MSRInfo = new byte[48];
+                byte[] MSRInfo = new byte[0];
                 uint fullDataLen = 0;
                 uint remainCount = 0;
 
                 byte[] responseLen;
                 uint readLen = 0;
-                // One stopwatch bounds every wait in this read, so the whole read gives up after
-                // about 6 seconds.
-                Stopwatch sw = Stopwatch.StartNew();
 
+                // Each read is waited for, so the read waits until a card is swiped. A cancel
+                // makes the printer send a byte, which ends the pending read.
                 do
                 {
-                    ReadFromPrinterAsync((readData) =>
+                    await ReadFromPrinterAsync((readData) =>
                     {
                         MSRInfo = readData;
                     });
@@ -2652,15 +2651,7 @@ namespace MideTia
                         _PrinterStatus = 0;
                         return -603;
                     }
-                } while (MSRInfo.Length == 0 && sw.ElapsedMilliseconds < 6000);
-
-                // No data within the window is reported as -103.
-                if (MSRInfo.Length == 0)
-                {
-                    _PrinterStatus = 0;
-
-                    return -103;
-                }
+                } while (MSRInfo.Length == 0);
 
                 // A reply starting with 0x1C is parsed as plain track data. A reply starting with
                 // 0x1B 0x73 carries a length and is read in further pieces.
@@ -2671,11 +2662,8 @@ namespace MideTia
                         bool trackResult = NormalTrackRead(MSRInfo);
                         if (false == trackResult)
                         {
+                            _PrinterStatus = 0;
                             return -304;
-                        }
-                        else
-                        {
-                            return 0;
                         }
                     }
                     else if (_MsrSentinelMode == 1)
@@ -2688,10 +2676,6 @@ namespace MideTia
                         if (false == sentinelResult)
                         {
                             return -603;
-                        }
-                        else
-                        {
-                            return 0;
                         }
                     }
                 }
@@ -2709,7 +2693,7 @@ namespace MideTia
                     remainCount = fullDataLen - 2;
                     do
                     {
-                        ReadFromPrinterAsync((readAct) =>
+                        await ReadFromPrinterAsync((readAct) =>
                         {
                             tmpData = readAct;
                         }, remainCount);
@@ -2734,7 +2718,7 @@ namespace MideTia
                             _PrinterStatus = 0;
                             return -603;
                         }
-                    } while (remainCount > 0 && sw.ElapsedMilliseconds < 6000);
+                    } while (remainCount > 0);
 
                     // Two response-length bytes sit just after the header, at fullDataLen + 2 and
                     // + 3, so the buffer must reach fullDataLen + 4.
@@ -2751,7 +2735,7 @@ namespace MideTia
 
                     do
                     {
-                        ReadFromPrinterAsync((readAct) =>
+                        await ReadFromPrinterAsync((readAct) =>
                         {
                             tmpData = readAct;
                         }, readLen);
@@ -2773,7 +2757,7 @@ namespace MideTia
                             _PrinterStatus = 0;
                             return -603;
                         }
-                    } while (readLen > 0 && sw.ElapsedMilliseconds < 6000);
+                    } while (readLen > 0);
 
                     // Which tracks are copied depends on the MSR mode from ModelCheckAsync. A byte
                     // of 0x3f (the character '?') in the status area marks a track as unread.
@@ -3173,8 +3157,11 @@ namespace MideTia
         {
             int ret = await Task.Factory.StartNew((Func<int>)(() =>
             {
+                // One query at a time, so that each reply is read by its own query.
                 Task<int> ret1 = GetSentinelCode(53);
+                ret1.Wait();
                 Task<int> ret2 = GetSentinelCode(50);
+                ret2.Wait();
                 Task<int> ret3 = GetSentinelCode(52);
 
                 // All three tracks must succeed. Any failure returns -202, which the callers
@@ -3205,7 +3192,7 @@ namespace MideTia
             {
                 Byte[] GetNameMSR = { 0x1b, 0x72, 0x4e };
                 Byte[] GetDataMSR = { 0x1b, 0x72, 0x44 };
-                Byte[] GetTemp = new Byte[48];
+                Byte[] GetTemp = null;
                 Byte[] nameTrack;
                 Byte[] decodedResult;
                 Byte[] SentinelData;
@@ -3249,7 +3236,7 @@ namespace MideTia
                         ReadFromPrinterAsync((readAct) =>
                         {
                             GetTemp = readAct;
-                        });
+                        }).Wait();
                         if (_CancelToken.IsCancellationRequested)
                         {
                             return 0;
@@ -3294,12 +3281,12 @@ namespace MideTia
 
                     do
                     {
-                        if (null == _MsrSentinelStart1[1])
+                        if (0 == _MsrSentinelStart1[1])
                         {
                             ReadFromPrinterAsync((readAct) =>
                             {
                                 GetTemp = readAct;
-                            });
+                            }).Wait();
                             if (_CancelToken.IsCancellationRequested)
                             {
                                 return 0;
@@ -3313,7 +3300,7 @@ namespace MideTia
                             ReadFromPrinterAsync((readAct) =>
                             {
                                 GetTemp = readAct;
-                            });
+                            }).Wait();
                             if (_CancelToken.IsCancellationRequested)
                             {
                                 return 0;
@@ -3358,7 +3345,7 @@ namespace MideTia
                         ReadFromPrinterAsync((readAct) =>
                         {
                             GetTemp = readAct;
-                        });
+                        }).Wait();
                         if (_CancelToken.IsCancellationRequested)
                         {
                             return 0;
