@@ -3695,11 +3695,9 @@ namespace MideTia
                 Byte[] writeData = { 0x1d, 0x49, 0x95, 0x00 };
                 Byte[] response = new Byte[48];
                 int readByte;
-                byte readAct = 0;
 
-                // Card commands are accepted only in the 0x08 state, and each one sets the state
-                // back to 0, so every card call must be preceded by setting that state again.
-                if (0x08 != _PrinterStatus)
+                // Card commands are refused while an MSR read is pending (the 0x08 state).
+                if (0x08 == _PrinterStatus)
                 {
                     result = String.Format("{0}", -602);
                     return 1;
@@ -3724,7 +3722,7 @@ namespace MideTia
                     return 255;
                 }
 
-                if (readAct == 0)
+                if (readByte == 0)
                 {
                     result = String.Format("{0}", response[4]);
                     return 255;
@@ -3776,9 +3774,8 @@ namespace MideTia
                 Byte[] writeData = { 0x1d, 0x49, 0x95, 0x01 };
                 Byte[] response = new Byte[48];
                 int readByte = 0;
-                byte readAct = 0;
 
-                if (0x08 != _PrinterStatus)
+                if (0x08 == _PrinterStatus)
                 {
                     return -602;
                 }
@@ -3798,7 +3795,7 @@ namespace MideTia
                     return -220;
                 }
 
-                if (readAct == 0)
+                if (readByte == 0)
                 {
                     return 0x06;
                 }
@@ -3851,6 +3848,7 @@ namespace MideTia
                 scrData.ATR = new byte[response.Length < 48 ? response.Length - 6 : 42];
                 scrData.ATRLen = Convert.ToUInt32(scrData.ATR.Length);
                 Array.Copy(response, 6, scrData.ATR, 0, scrData.ATR.Length);
+                scrData.ResponseS = response[4];
 
                 return 0;
             });
@@ -3864,9 +3862,8 @@ namespace MideTia
             Byte[] writeData = { 0x1d, 0x49, 0x95, 0x10 };
             Byte[] response = new Byte[48];
             int readByte;
-            byte readAct = 0;
 
-            if (0x08 != _PrinterStatus)
+            if (0x08 == _PrinterStatus)
             {
                 return null;
             }
@@ -3888,7 +3885,7 @@ namespace MideTia
             // Byte 4 of the reply is returned as ResponseS even when the data is not parsed.
             scrData.ResponseS = response[4];
 
-            if (readAct == 0)
+            if (readByte == 0)
             {
                 return scrData;
             }
@@ -3916,9 +3913,8 @@ namespace MideTia
                 Byte[] writeData = { 0x1d, 0x49, 0x95, 0x20, 0x00 };
                 Byte[] response = new Byte[48];
                 int readByte;
-                byte readAct = 0;
 
-                if (0x08 != _PrinterStatus)
+                if (0x08 == _PrinterStatus)
                 {
                     return 0x01;
                 }
@@ -3936,7 +3932,7 @@ namespace MideTia
                     response = readData;
                 }).Result;
 
-                if (0 == readAct)
+                if (0 == readByte)
                 {
                     return 0x01;
                 }
@@ -3974,11 +3970,10 @@ namespace MideTia
             byte[] writeData = { 0x1d, 0x49, 0x95, 0x30 };
             Byte[] response = new Byte[48];
             int readByte;
-            byte readAct = 0;
 
-            if (0x08 != _PrinterStatus)
+            if (0x08 == _PrinterStatus)
             {
-                return null;
+                return ret;
             }
 
             _PrinterStatus = 0;
@@ -3992,19 +3987,16 @@ namespace MideTia
 
             ret.ResponseS = response[4];
 
-            if (readAct == 0)
+            if (readByte == 0)
             {
                 return ret;
             }
 
-            // Only status values 0 to 4 are passed back. Any other value returns null.
-            switch (response[5])
+            // Only status values made of the voltage (1 or 2), powered (4) and inserted (8) bits
+            // are passed back. Any other value returns null.
+            switch (response[5] & 0xF0)
             {
                 case 0x00:
-                case 0x01:
-                case 0x02:
-                case 0x03:
-                case 0x04:
                     break;
 
                 default:
@@ -4024,17 +4016,16 @@ namespace MideTia
                 Byte[] response = new Byte[48];
                 Int32 tmp;
                 int readByte;
-                byte readAct = 0;
 
-                if (0x08 != _PrinterStatus)
+                if (0x08 == _PrinterStatus)
                 {
                     return 1;
                 }
 
                 _PrinterStatus = 0;
 
-                // The card number is truncated to one byte. Replies 0 to 2 are returned and
-                // anything else gives 255.
+                // The card number is truncated to one byte. A reply naming the card selected, 0x30
+                // to 0x32, is returned and anything else gives 255.
                 writeData[4] = (byte)card;
 
                 WriteToPrinter(writeData);
@@ -4050,16 +4041,16 @@ namespace MideTia
                     response = readData;
                 }).Result;
 
-                if (0 == readAct)
+                if (0 == tmp)
                 {
                     return 0x01;
                 }
 
                 switch (response[5])
                 {
-                    case 0x00:
-                    case 0x01:
-                    case 0x02:
+                    case 0x30:
+                    case 0x31:
+                    case 0x32:
                         break;
 
                     default:
