@@ -31,8 +31,8 @@ namespace MideTia
     public sealed class CyroviaUniversalSDK
     {
         /// <summary>
-        /// 0 means idle. 0x08 means an MSR read or card session is in progress, during which almost
-        /// every print call returns -103.
+        /// 0 means idle. 0x08 means an MSR read is in progress, during which almost every print
+        /// call returns -103 and the card calls refuse.
         /// </summary>
         private int _PrinterStatus = 0;
 
