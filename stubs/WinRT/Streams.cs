@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Windows.Storage.Streams
@@ -87,14 +88,21 @@ namespace Windows.Storage.Streams
         public InputStreamOptions InputStreamOptions { get; set; }
 
         // Loads at most count bytes: with Partial it completes once at least one byte is there,
-        // otherwise once count bytes are there. 0 means the stream has ended.
-        public async Task<uint> LoadAsync(uint count)
+        // otherwise once count bytes are there. 0 means the stream has ended. The read waits on a
+        // thread of its own, as a Windows Runtime load does outside the .NET thread pool, so it
+        // completes while the SDK's worker tasks hold pool threads waiting for it.
+        public Task<uint> LoadAsync(uint count)
+        {
+            return Task.Factory.StartNew(() => Load(count), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+        }
+
+        private uint Load(uint count)
         {
             byte[] data = new byte[count];
             int total = 0;
             while (total < count)
             {
-                int read = await _stream.ReadAsync(data, total, (int)count - total);
+                int read = _stream.Read(data, total, (int)count - total);
                 if (read == 0)
                 {
                     break;
