@@ -45,7 +45,8 @@ namespace MideTia.Tests
                         bitmap.SetPixel(x, y, dark(x, y) ? SKColors.Black : SKColors.White);
                     }
                 }
-                using (SKData data = SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Jpeg, 90))
+                using (SKImage image = SKImage.FromBitmap(bitmap))
+                using (SKData data = image.Encode(SKEncodedImageFormat.Jpeg, 90))
                 {
                     return Save(data.ToArray(), ".jpg");
                 }

@@ -1130,10 +1130,10 @@ namespace MideTia
                     WriteToPrinter(writeData);
                     result = readTask.Result;
 
-                    // Cover open gives bit 2 and paper out bit 1, as the page reads them. Other
-                    // states collapse into one code: the auto cutter gives -102, low voltage gives
-                    // -106, and a full receive buffer gives -300. Any unlisted byte gives -200,
-                    // which is retried.
+                    // Cover open gives 2 and paper out 1, the bits the page reads. Other states
+                    // collapse into one code: the auto cutter gives -102, low voltage gives -106,
+                    // and a full receive buffer gives -300. Any unlisted byte gives -200, which is
+                    // retried.
                     switch (getStatus)
                     {
                         case 0x16:
