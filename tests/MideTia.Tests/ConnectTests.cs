@@ -101,6 +101,11 @@ namespace MideTia.Tests
                 Assert.Equal(0, await rig.Sdk.PrintImage(picture, 1, 0, 50));
                 Assert.Contains("1D-76-30-00-48-00-90-00", rig.Settle());
             }
+            // A long identification naming no known model fails the connect.
+            using (Rig rig = new Rig("_MSR-XYZ".PadRight(35) + "R1234"))
+            {
+                Assert.Equal(-105, await rig.Sdk.ConnectToPrinterAsync(rig.Address));
+            }
             // The short identification counts as success and leaves the 384-dot default.
             using (Rig rig = await Rig.Connected())
             {
