@@ -23,8 +23,8 @@ namespace PelteTec.Content
         public MSR()
         {
             this.InitializeComponent();
-            // The SDK reference is only taken when a connection has been made, so the buttons
-            // below fail inside their handlers until then.
+            // The SDK reference is only taken when a connection has been made. Until then the
+            // page is disabled, so none of the buttons below can reach the missing reference.
             if(MainPage._ConnectedPrinter)
             {
                 _CyroviaUniversalSDK = MainPage._CyroviaUniversalSDK;
@@ -33,6 +33,7 @@ namespace PelteTec.Content
             {
                 MessageDialog SelectCharacterSetDialog = new MessageDialog("First connect to the printer.");
                 var result = SelectCharacterSetDialog.ShowAsync();
+                IsEnabled = false;
             }
         }
 
@@ -92,8 +93,6 @@ namespace PelteTec.Content
         // Finish Magnetic Stripe Reader
         private void MSRCancel_Click(object sender, RoutedEventArgs e)
         {
-            // Without a connection the SDK field is still null, so this call throws and nothing
-            // here catches it.
             _CyroviaUniversalSDK.MSRReadCancel();
             MSR1Text.Text = "";
             MSR2Text.Text = "";

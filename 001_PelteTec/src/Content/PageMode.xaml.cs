@@ -21,8 +21,8 @@ namespace PelteTec.Content
         public PageMode()
         {
             this.InitializeComponent();
-            // Same rule as the MSR page: without a connection the field stays null and every
-            // button handler throws.
+            // Same rule as the MSR page: without a connection the field stays null and the page
+            // is disabled, so no button handler runs.
             if (MainPage._ConnectedPrinter)
             {
                 _CyroviaUniversalSDK = MainPage._CyroviaUniversalSDK;
@@ -31,6 +31,7 @@ namespace PelteTec.Content
             {
                 MessageDialog SelectCharacterSetDialog = new MessageDialog("First connect to the printer.");
                 var result = SelectCharacterSetDialog.ShowAsync();
+                IsEnabled = false;
             }
         }
 

@@ -32,7 +32,7 @@ namespace PelteTec.Content
 
             // The field is assigned only here, so it holds the shared printer instance only if a
             // printer was already connected when the page was built. Every click handler below
-            // relies on it.
+            // relies on it, so otherwise the page is disabled.
             if (MainPage._ConnectedPrinter)
             {
                 _CyroviaUniversalSDK = MainPage._CyroviaUniversalSDK;
@@ -43,6 +43,7 @@ namespace PelteTec.Content
                 // The dialog is started but not awaited, so the constructor finishes while the
                 // message is still on screen.
                 var ign = pop.ShowAsync();
+                IsEnabled = false;
             }
         }
 
@@ -264,10 +265,10 @@ namespace PelteTec.Content
             }
 
             var pop = new MessageDialog(str);
-            var ign = pop.ShowAsync();
+            // Only one dialog can be open at a time, so the battery check waits until the status
+            // dialog is closed.
+            await pop.ShowAsync();
 
-            // The battery check runs after the status dialog has been started but not awaited, so
-            // the second dialog can be raised while the first is still open.
             val = await _CyroviaUniversalSDK.CheckPowerAsync();
             switch (val)
             {

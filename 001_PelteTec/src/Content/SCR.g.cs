@@ -16,6 +16,7 @@ namespace PelteTec.Content
             {
                 var msgDlg = new global::Windows.UI.Popups.MessageDialog("First connect to the printer.");
                 _ = msgDlg.ShowAsync();
+                IsEnabled = false;
             }
         }
 

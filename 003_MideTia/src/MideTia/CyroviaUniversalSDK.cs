@@ -1790,7 +1790,7 @@ namespace MideTia
             catch (Exception exception)
             {
                 MessageDialog dialog = new MessageDialog("Error: " + exception.Message);
-                dialog.ShowAsync();
+                await dialog.ShowAsync();
                 await SelleNex.saveLogMsg("Error: " + exception.Message);
 
                 if (_Socket != null)
