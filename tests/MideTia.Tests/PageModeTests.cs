@@ -45,6 +45,19 @@ namespace MideTia.Tests
         }
 
         [Fact]
+        public async Task FormFeedPrintsThePageAndLeavesPageMode()
+        {
+            using (Rig rig = await Rig.Connected())
+            {
+                rig.Sdk.SelectPageMode(true);
+                rig.Sdk.PrintText("page");
+                Assert.Equal(0, rig.Sdk.FormFeed(2));
+                Assert.Equal(0, rig.Sdk.PrintText("line"));
+                Assert.Equal("1B-4C-" + Rig.Hex("page") + "-0C-0C-" + Rig.Hex("line"), rig.Settle());
+            }
+        }
+
+        [Fact]
         public async Task LabelModeThenCalibration()
         {
             using (Rig rig = await Rig.Connected())

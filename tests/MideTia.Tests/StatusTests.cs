@@ -22,6 +22,23 @@ namespace MideTia.Tests
         }
 
         [Fact]
+        public async Task PowerCheckWhileDisconnectedThenPrintingReopensTheLink()
+        {
+            using (Rig rig = await Rig.Connected())
+            {
+                rig.Sdk.ClosePrinter();
+                await rig.Sdk.CheckPowerAsync();
+                Assert.Contains("1B-76-0D-0A", rig.Settle());
+                rig.Printer.ClearReceived();
+
+                // The power check's link is closed again; the next print opens a new one and
+                // sends what was asked for.
+                Assert.Equal(0, rig.Sdk.LineFeed(2));
+                Assert.Equal("0A-0A", rig.Settle());
+            }
+        }
+
+        [Fact]
         public async Task DirectIOGivesTheMakerTextOnEveryPress()
         {
             // After a long identification at connect, nothing of it is left to be read here.

@@ -1049,12 +1049,17 @@ namespace MideTia
                         _Socket.Dispose();
                     }
 
+                    if (_Output != null)
+                    {
+                        _Output.Dispose();
+                    }
+
                     Byte[] possibleRead;
                     int countForRetry = 0;
 
                     _Socket = new StreamSocket();
                     HostName hostName = new HostName(_Addr);
-                    _Socket.ConnectAsync(hostName, _Service);
+                    _Socket.ConnectAsync(hostName, _Service).GetAwaiter().GetResult();
                     Task.Delay(50);
 
                     _Output = new DataWriter(_Socket.OutputStream);
@@ -1378,9 +1383,9 @@ namespace MideTia
                 HostName hostName = new HostName(_Addr);
 
                 _Socket = new StreamSocket();
-                _Socket.ConnectAsync(hostName, _Service);
+                _Socket.ConnectAsync(hostName, _Service).GetAwaiter().GetResult();
                 _Output = new DataWriter(_Socket.OutputStream);
-                _Output.WriteString("reopen socket");
+                _Output.WriteBytes(writeData);
                 _Output.StoreAsync();
 
                 return 0;
@@ -1462,11 +1467,11 @@ namespace MideTia
             return 0;
         }
 
-        private int WriteToPrinterInPageMode(byte writeData)
+        private int WriteToPrinterInPageMode(params byte[] writeData)
         {
             try
             {
-                // The closing byte is appended to the collected page data and the whole page is
+                // The closing bytes are appended to the collected page data and the whole page is
                 // written in one go.
                 _PageData = Combine(_PageData, writeData);
                 _Output.WriteBytes(_PageData);
@@ -2731,33 +2736,42 @@ namespace MideTia
                     responseLen = new byte[2];
                     responseLen[0] = MSRInfo[fullDataLen + 2];
                     responseLen[1] = MSRInfo[fullDataLen + 3];
-                    readLen = Convert.ToUInt16(responseLen[0] + responseLen[1].ToString("X"), 16);
+                    readLen = Convert.ToUInt16(responseLen[0].ToString("X2") + responseLen[1].ToString("X2"), 16);
 
+                    // remainCount counts down what is still to come, so each piece lands after the
+                    // last and readLen stays the whole length.
+                    remainCount = readLen;
                     do
                     {
                         await ReadFromPrinterAsync((readAct) =>
                         {
                             tmpData = readAct;
-                        }, readLen);
+                        }, remainCount);
                         if (null != tmpData)
                         {
                             Task.Delay(1);
 
-                            if ((uint)tmpData.Length > readLen || !FitsIn(MSRInfo, 4 + fullDataLen, tmpData.Length))
+                            if ((uint)tmpData.Length > remainCount || !FitsIn(MSRInfo, 4 + fullDataLen + readLen - remainCount, tmpData.Length))
                             {
                                 _PrinterStatus = 0;
                                 return -304;
                             }
 
-                            Array.Copy(tmpData, 0, MSRInfo, 4 + fullDataLen, tmpData.Length);
-                            readLen -= (uint)tmpData.Length;
+                            Array.Copy(tmpData, 0, MSRInfo, 4 + fullDataLen + readLen - remainCount, tmpData.Length);
+                            remainCount -= (uint)tmpData.Length;
                         }
                         if (_CancelToken.IsCancellationRequested)
                         {
                             _PrinterStatus = 0;
                             return -603;
                         }
-                    } while (readLen > 0);
+                    } while (remainCount > 0);
+
+                    // Each track is copied to its own buffer as well as the combined one, so the
+                    // buffers are emptied first, as GetTrackData does.
+                    Array.Clear(_Track1Data, 0, 120);
+                    Array.Clear(_Track2Data, 0, 120);
+                    Array.Clear(_Track3Data, 0, 120);
 
                     // Which tracks are copied depends on the MSR mode from ModelCheckAsync. A byte
                     // of 0x3f (the character '?') in the status area marks a track as unread.
@@ -2765,7 +2779,7 @@ namespace MideTia
                     {
                         if (MSRInfo[1] != 0x3f)
                         {
-                            if (!FitsIn(MSRInfo, 6, responseLen[0]) || !FitsIn(_TrackFullData, 0, responseLen[0]))
+                            if (!FitsIn(MSRInfo, 6, responseLen[0]) || !FitsIn(_TrackFullData, 0, responseLen[0]) || !FitsIn(_Track1Data, 0, responseLen[0]))
                             {
                                 _PrinterStatus = 0;
                                 return -304;
@@ -2774,13 +2788,14 @@ namespace MideTia
                             _MsrTrack1 = true;
 
                             Array.Copy(MSRInfo, 6, _TrackFullData, 0, responseLen[0]);
+                            Array.Copy(MSRInfo, 6, _Track1Data, 0, responseLen[0]);
                         }
                     }
                     if (49 == _MsrMode || 50 == _MsrMode || 65 == _MsrMode || 67 == _MsrMode || 69 == _MsrMode || 70 == _MsrMode)
                     {
                         if (MSRInfo[2] != 0x3f)
                         {
-                            if (!FitsIn(MSRInfo, 6 + responseLen[0], responseLen[1]) || !FitsIn(_TrackFullData, MSRInfo[1], responseLen[1]))
+                            if (!FitsIn(MSRInfo, 6 + responseLen[0], responseLen[1]) || !FitsIn(_TrackFullData, MSRInfo[1], responseLen[1]) || !FitsIn(_Track2Data, 0, responseLen[1]))
                             {
                                 _PrinterStatus = 0;
                                 return -304;
@@ -2789,13 +2804,14 @@ namespace MideTia
                             _MsrTrack2 = true;
 
                             Array.Copy(MSRInfo, 6 + responseLen[0], _TrackFullData, MSRInfo[1], responseLen[1]);
+                            Array.Copy(MSRInfo, 6 + responseLen[0], _Track2Data, 0, responseLen[1]);
                         }
                     }
                     if (49 == _MsrMode || 51 == _MsrMode)
                     {
                         if (MSRInfo[3] != 0x3f)
                         {
-                            if (!FitsIn(MSRInfo, 6 + responseLen[0] + responseLen[1], readLen) || !FitsIn(_TrackFullData, MSRInfo[1] + MSRInfo[2], readLen))
+                            if (!FitsIn(MSRInfo, 6 + responseLen[0] + responseLen[1], readLen) || !FitsIn(_TrackFullData, MSRInfo[1] + MSRInfo[2], readLen) || !FitsIn(_Track3Data, 0, readLen))
                             {
                                 _PrinterStatus = 0;
                                 return -304;
@@ -2804,6 +2820,7 @@ namespace MideTia
                             _MsrTrack3 = true;
 
                             Array.Copy(MSRInfo, 6 + responseLen[0] + responseLen[1], _TrackFullData, MSRInfo[1] + MSRInfo[2], readLen);
+                            Array.Copy(MSRInfo, 6 + responseLen[0] + responseLen[1], _Track3Data, 0, readLen);
                         }
                     }
                     _MsrFullTrack = true;
@@ -3507,9 +3524,9 @@ namespace MideTia
                 writeData[i] = 0x0c;
             }
 
-            ret = WriteToPrinter(writeData);
+            ret = WriteToPrinterInPageMode(writeData);
 
-            // A successful form feed leaves page mode in the cached state, but _PageData is kept.
+            // A successful form feed sends the page and leaves page mode, but _PageData is kept.
             if (0 == ret)
             {
                 _PageMode = false;

@@ -14,9 +14,8 @@ namespace SelleNex
             // 파일 저장
             try {
                 DateTime date_now = System.DateTime.Now;
-                // The hh format gives a 12-hour clock with no AM/PM, so 01:00 and 13:00 look the
-                // same.
-                string logMsg = String.Format("[ {0:yyyy-MM-dd hh:mm:ss.fffffff} ]   {1}\n", date_now, msg);
+                // HH is the 24-hour clock, so 01:00 and 13:00 stay apart.
+                string logMsg = String.Format("[ {0:yyyy-MM-dd HH:mm:ss.fffffff} ]   {1}\n", date_now, msg);
 
                 StorageFile myFile = await KnownFolders.PicturesLibrary.CreateFileAsync("sellenexlog.txt", CreationCollisionOption.OpenIfExists);
                 Stream writeStream = await myFile.OpenStreamForWriteAsync();
