@@ -356,8 +356,8 @@ namespace MideTia
 
             barcodeSetting[0] = 0x00;
             barcodeSetting[1] = 0x00;
-            barcodeSetting[2] = (byte)0x1D;
-            barcodeSetting[3] = (byte)0x48;
+            barcodeSetting[2] = 0x1D;
+            barcodeSetting[3] = 0x48;
             // The text position, height and width are truncated to a byte. Values above 255 wrap.
             barcodeSetting[4] = (byte)textPosition;
             barcodeSetting[5] = 0x1D;
@@ -385,9 +385,9 @@ namespace MideTia
                 return -500;
             }
 
-            printUPCABarcode[0] = (byte)0x1D;
-            printUPCABarcode[1] = (byte)0x6B;
-            printUPCABarcode[2] = (byte)0x41;
+            printUPCABarcode[0] = 0x1D;
+            printUPCABarcode[1] = 0x6B;
+            printUPCABarcode[2] = 0x41;
             // Byte 3 is the data-length prefix, so the printer reads exactly data.Length
             // characters after it.
             printUPCABarcode[3] = (byte)data.Length;
@@ -415,9 +415,9 @@ namespace MideTia
                 return -500;
             }
 
-            printUPCEBarcode[0] = (byte)0x1D;
-            printUPCEBarcode[1] = (byte)0x6B;
-            printUPCEBarcode[2] = (byte)0x42;
+            printUPCEBarcode[0] = 0x1D;
+            printUPCEBarcode[1] = 0x6B;
+            printUPCEBarcode[2] = 0x42;
             printUPCEBarcode[3] = (byte)data.Length;
 
             foreach (byte store in data)
@@ -445,9 +445,9 @@ namespace MideTia
                 return -500;
             }
 
-            printJAN8Barcode[0] = (byte)0x1D;
-            printJAN8Barcode[1] = (byte)0x6B;
-            printJAN8Barcode[2] = (byte)0x44;
+            printJAN8Barcode[0] = 0x1D;
+            printJAN8Barcode[1] = 0x6B;
+            printJAN8Barcode[2] = 0x44;
             printJAN8Barcode[3] = (byte)data.Length;
 
             foreach (byte store in data)
@@ -473,9 +473,9 @@ namespace MideTia
                 return -500;
             }
 
-            printJAN13Barcode[0] = (byte)0x1D;
-            printJAN13Barcode[1] = (byte)0x6B;
-            printJAN13Barcode[2] = (byte)0x43;
+            printJAN13Barcode[0] = 0x1D;
+            printJAN13Barcode[1] = 0x6B;
+            printJAN13Barcode[2] = 0x43;
             printJAN13Barcode[3] = (byte)data.Length;
 
             foreach (byte store in data)
@@ -503,9 +503,9 @@ namespace MideTia
                 return -500;
             }
 
-            printITFBarcode[0] = (byte)0x1D;
-            printITFBarcode[1] = (byte)0x6B;
-            printITFBarcode[2] = (byte)0x46;
+            printITFBarcode[0] = 0x1D;
+            printITFBarcode[1] = 0x6B;
+            printITFBarcode[2] = 0x46;
             printITFBarcode[3] = (byte)data.Length;
 
             foreach (byte store in data)
@@ -531,9 +531,9 @@ namespace MideTia
                 return -500;
             }
 
-            printCODABARBarcode[0] = (byte)0x1D;
-            printCODABARBarcode[1] = (byte)0x6B;
-            printCODABARBarcode[2] = (byte)0x47;
+            printCODABARBarcode[0] = 0x1D;
+            printCODABARBarcode[1] = 0x6B;
+            printCODABARBarcode[2] = 0x47;
             printCODABARBarcode[3] = (byte)data.Length;
 
             foreach (byte store in data)
@@ -541,9 +541,9 @@ namespace MideTia
                 // Codabar accepts digits, A to D, and the symbols $ + - . / :. The first character
                 // outside that set returns -500.
                 if ((Char.IsDigit((char)store)) ||
-                    ((byte)0x41 <= store) && ((byte)0x44 >= store) ||
-                    ((byte)0x24 == store) || ((byte)0x2B == store) || ((byte)0x2D == store) ||
-                    ((byte)0x2E == store) || ((byte)0x2F == store) || ((byte)0x3A == store))
+                    (0x41 <= store) && (0x44 >= store) ||
+                    (0x24 == store) || (0x2B == store) || (0x2D == store) ||
+                    (0x2E == store) || (0x2F == store) || (0x3A == store))
                 {
                     printCODABARBarcode[4 + index] = store;
                     index++;
@@ -567,18 +567,18 @@ namespace MideTia
                 return -500;
             }
 
-            printCODE39Barcode[0] = (byte)0x1D;
-            printCODE39Barcode[1] = (byte)0x6B;
-            printCODE39Barcode[2] = (byte)0x45;
+            printCODE39Barcode[0] = 0x1D;
+            printCODE39Barcode[1] = 0x6B;
+            printCODE39Barcode[2] = 0x45;
             printCODE39Barcode[3] = (byte)data.Length;
 
             foreach (byte store in data)
             {
                 // Code 39 accepts digits, upper-case letters, space and $ % + - . /.
                 if ((Char.IsDigit((char)store)) || (Char.IsUpper((char)store)) ||
-                    ((byte)0x20 == store) || ((byte)0x24 == store) || ((byte)0x25 == store) ||
-                    ((byte)0x2B == store) || ((byte)0x2D == store) || ((byte)0x2E == store) ||
-                    ((byte)0x2F == store))
+                    (0x20 == store) || (0x24 == store) || (0x25 == store) ||
+                    (0x2B == store) || (0x2D == store) || (0x2E == store) ||
+                    (0x2F == store))
                 {
                     printCODE39Barcode[4 + index] = store;
                     index++;
@@ -602,9 +602,9 @@ namespace MideTia
                 return -500;
             }
 
-            printCODE93Barcode[0] = (byte)0x1D;
-            printCODE93Barcode[1] = (byte)0x6B;
-            printCODE93Barcode[2] = (byte)0x48;
+            printCODE93Barcode[0] = 0x1D;
+            printCODE93Barcode[1] = 0x6B;
+            printCODE93Barcode[2] = 0x48;
             printCODE93Barcode[3] = (byte)data.Length;
 
             foreach (byte store in data)
@@ -633,9 +633,9 @@ namespace MideTia
                 return -500;
             }
 
-            printCODE128Barcode[0] = (byte)0x1D;
-            printCODE128Barcode[1] = (byte)0x6B;
-            printCODE128Barcode[2] = (byte)0x49;
+            printCODE128Barcode[0] = 0x1D;
+            printCODE128Barcode[1] = 0x6B;
+            printCODE128Barcode[2] = 0x49;
             printCODE128Barcode[3] = (byte)data.Length;
 
             foreach (byte store in data)
@@ -1032,7 +1032,7 @@ namespace MideTia
 
         public async Task<int> CheckPowerAsync()
         {
-            int ret = await Task.Factory.StartNew((Func<int>)(() =>
+            int ret = await Task.Factory.StartNew(() =>
             {
                 int result;
 
@@ -1096,7 +1096,7 @@ namespace MideTia
 
                 return result;
             }
-            ));
+            );
 
             return ret;
         }
@@ -1115,7 +1115,7 @@ namespace MideTia
 
         public async Task<int> CheckPrinterStatusAsync()
         {
-            int ret = await Task.Factory.StartNew((Func<int>)(() =>
+            int ret = await Task.Factory.StartNew(() =>
             {
                 int result;
                 int nRetry = 0;
@@ -1178,14 +1178,14 @@ namespace MideTia
                 } while (2 >= nRetry);
 
                 return result;
-            }));
+            });
 
             return ret;
         }
 
         public async Task<byte[]> DirectIOAsync(byte[] writeData, uint readLen)
         {
-            byte[] ret = await Task.Factory.StartNew((() =>
+            byte[] ret = await Task.Factory.StartNew(() =>
             {
                 byte[] tmpData = new byte[0];
                 Task<int> readTask = Task.FromResult(0);
@@ -1202,7 +1202,7 @@ namespace MideTia
                 readTask.Wait();
 
                 return tmpData;
-            }));
+            });
 
             return ret;
         }
@@ -1556,8 +1556,7 @@ namespace MideTia
                 // The block-reading variant asks for at most 48 bytes, the size its callers read,
                 // and passes back only the bytes actually received. A callback is made only when
                 // at least one byte arrived.
-                uint tmp = await _DataReaderObject.LoadAsync(48);
-                uint bytesRead = tmp;
+                uint bytesRead = await _DataReaderObject.LoadAsync(48);
 
                 if (0 < bytesRead)
                 {
@@ -1614,8 +1613,7 @@ namespace MideTia
                 // callback, possibly empty.
                 while (retryCnt <= 5 && result < readLen)
                 {
-                    uint tmp = await _DataReaderObject.LoadAsync(bytesRead);
-                    bytesRead = tmp;
+                    bytesRead = await _DataReaderObject.LoadAsync(bytesRead);
 
                     if (0 < bytesRead)
                     {
@@ -1750,9 +1748,7 @@ namespace MideTia
                     _Output = new DataWriter(_Socket.OutputStream);
                 }
 
-                Task<int> tmpRet = PrinterCheckAsync();
-                await tmpRet;
-                ret = tmpRet.Result;
+                ret = await PrinterCheckAsync();
 
                 // If the model query fails, the socket is closed again so a failed connect never
                 // leaves the object half-open.
@@ -1815,9 +1811,7 @@ namespace MideTia
         /// </summary>
         private async Task<int> PrinterCheckAsync()
         {
-            Task<int> tmpRet = ModelCheckAsync();
-            await tmpRet;
-            if (tmpRet.Result != 0)
+            if (await ModelCheckAsync() != 0)
             {
                 return -105;
             }
@@ -1827,7 +1821,7 @@ namespace MideTia
 
         private async Task<int> ModelCheckAsync()
         {
-            Int32 ret = await Task.Factory.StartNew((Func<Int32>)(() =>
+            Int32 ret = await Task.Factory.StartNew(() =>
             {
                 Byte[] possibleRead = null;
                 Byte[] getTemp = new Byte[48];
@@ -1908,7 +1902,7 @@ namespace MideTia
                 }
 
                 return 0;
-            }));
+            });
 
             return ret;
         }
@@ -2200,7 +2194,7 @@ namespace MideTia
                     // The height is scaled to keep the aspect ratio, multiplying before dividing
                     // to keep precision. An 800x600 image at printWidth 384 gives 600*384/800 =
                     // 288.
-                    printHeight = (imageReader.PixelHeight * 1) * printWidth / imageReader.PixelWidth;
+                    printHeight = imageReader.PixelHeight * printWidth / imageReader.PixelWidth;
 
                     BitmapTransform transform = new BitmapTransform();
                     transform.ScaledWidth = printWidth;
@@ -2285,9 +2279,9 @@ namespace MideTia
             {
                 dotIndex = 0;
 
-                writeData[writeOffset++] = (Byte)n1Command[0];
-                writeData[writeOffset++] = (Byte)n1Command[1];
-                writeData[writeOffset++] = (Byte)n1Command[2];
+                writeData[writeOffset++] = n1Command[0];
+                writeData[writeOffset++] = n1Command[1];
+                writeData[writeOffset++] = n1Command[2];
                 writeData[writeOffset++] = (Byte)(width % 256);
                 writeData[writeOffset++] = (Byte)(width / 256);
 
@@ -2351,9 +2345,9 @@ namespace MideTia
 
                 // After each strip, paper is advanced by 24 dots so the next strip prints directly
                 // below with no gap.
-                writeData[writeOffset++] = (Byte)lfCommand[0];
-                writeData[writeOffset++] = (Byte)lfCommand[1];
-                writeData[writeOffset++] = (Byte)lfCommand[2];
+                writeData[writeOffset++] = lfCommand[0];
+                writeData[writeOffset++] = lfCommand[1];
+                writeData[writeOffset++] = lfCommand[2];
             }
 
             SetAlignment(alignment);
@@ -2434,7 +2428,7 @@ namespace MideTia
             writeData[0] = 0x1d;
             writeData[1] = 0x76;
             writeData[2] = 0x30;
-            writeData[3] = (0x0);
+            writeData[3] = 0x0;
             // The width is given in bytes, not dots, and the height in dots. Both are
             // little-endian 16-bit values: a height of 300 is 0x2C, 0x01.
             writeData[4] = (byte)(widthDiv % 256);
@@ -2632,7 +2626,7 @@ namespace MideTia
         /// </summary>
         private async Task<int> MSRReadMain()
         {
-            int ret = await Task.Factory.StartNew((Func<Task<int>>)(async () =>
+            int ret = await Task.Factory.StartNew(async () =>
             {
                 byte[] tmpData = null;
                 byte[] MSRInfo = new byte[0];
@@ -2839,7 +2833,7 @@ namespace MideTia
                 });
 
                 return 0;
-            })).Unwrap();
+            }).Unwrap();
 
             return ret;
         }
@@ -2972,7 +2966,7 @@ namespace MideTia
 
         private async Task<bool> MultiSentinelTrackRead()
         {
-            bool ret = await Task.Factory.StartNew((Func<bool>)(() =>
+            bool ret = await Task.Factory.StartNew(() =>
             {
                 byte[] newStartString = new byte[30];
                 byte[] newEndString = new byte[30];
@@ -3000,7 +2994,7 @@ namespace MideTia
                         {
                             var hdsvc = getData[2] << 8;
                             var hxc = hdsvc | getData[3];
-                            int x = Convert.ToInt32(getData.Length < 30 ? getData.Length - 2 : 28);
+                            int x = getData.Length < 30 ? getData.Length - 2 : 28;
                             while (0 <= x && false == isStart1)
                             {
                                 hdsvc = hdsvc << 16;
@@ -3022,7 +3016,7 @@ namespace MideTia
                             }
                             hdsvc = getData[getData.Length - 4] << 8;
                             hxc = hdsvc | getData[getData.Length - 3];
-                            x = Convert.ToInt32(getData.Length < 30 ? getData.Length - 2 : 28);
+                            x = getData.Length < 30 ? getData.Length - 2 : 28;
                             while (0 <= x && false == isEnd1)
                             {
                                 hdsvc = hdsvc << 16;
@@ -3047,7 +3041,7 @@ namespace MideTia
                         {
                             var hdsvc = getData[2] << 8;
                             var hxc = hdsvc | getData[3];
-                            int x = Convert.ToInt32(getData.Length < 30 ? getData.Length - 2 : 28);
+                            int x = getData.Length < 30 ? getData.Length - 2 : 28;
                             while (0 <= x && false == isStart2)
                             {
                                 hdsvc = hdsvc << 16;
@@ -3069,7 +3063,7 @@ namespace MideTia
                             }
                             hdsvc = getData[2] << 8;
                             hxc = hdsvc | getData[3];
-                            x = Convert.ToInt32(getData.Length < 30 ? getData.Length - 2 : 28);
+                            x = getData.Length < 30 ? getData.Length - 2 : 28;
                             while (0 <= x && false == isEnd2)
                             {
                                 hdsvc = hdsvc << 16;
@@ -3094,7 +3088,7 @@ namespace MideTia
                         {
                             var hdsvc = getData[2] << 8;
                             var hxc = hdsvc | getData[3];
-                            int x = Convert.ToInt32(getData.Length < 30 ? getData.Length - 2 : 28);
+                            int x = getData.Length < 30 ? getData.Length - 2 : 28;
                             while (0 <= x && false == isStart3)
                             {
                                 hdsvc = hdsvc << 16;
@@ -3116,7 +3110,7 @@ namespace MideTia
                             }
                             hdsvc = getData[getData.Length - 4] << 8;
                             hxc = hdsvc | getData[getData.Length - 3];
-                            x = Convert.ToInt32(getData.Length < 30 ? getData.Length - 2 : 28);
+                            x = getData.Length < 30 ? getData.Length - 2 : 28;
                             while (0 <= x && false == isEnd3)
                             {
                                 hdsvc = hdsvc << 16;
@@ -3149,14 +3143,14 @@ namespace MideTia
                 _PrinterStatus = 0;
 
                 return true;
-            }));
+            });
 
             return ret;
         }
 
         private async Task<int> MSRSettingCheck()
         {
-            int ret = await Task.Factory.StartNew((Func<int>)(() =>
+            int ret = await Task.Factory.StartNew(() =>
             {
                 Task<int> rettask = CheckSentinel();
                 if (0 != rettask.Result)
@@ -3165,14 +3159,14 @@ namespace MideTia
                 }
 
                 return 0;
-            }));
+            });
 
             return ret;
         }
 
         private async Task<int> CheckSentinel()
         {
-            int ret = await Task.Factory.StartNew((Func<int>)(() =>
+            int ret = await Task.Factory.StartNew(() =>
             {
                 // One query at a time, so that each reply is read by its own query.
                 Task<int> ret1 = GetSentinelCode(53);
@@ -3189,7 +3183,7 @@ namespace MideTia
                 }
 
                 return 0;
-            }));
+            });
 
             return ret;
         }
@@ -3205,7 +3199,7 @@ namespace MideTia
         /// </summary>
         private async Task<int> GetSentinelCode(byte track)
         {
-            int ret = await Task.Factory.StartNew((Func<int>)(() =>
+            int ret = await Task.Factory.StartNew(() =>
             {
                 Byte[] GetNameMSR = { 0x1b, 0x72, 0x4e };
                 Byte[] GetDataMSR = { 0x1b, 0x72, 0x44 };
@@ -3220,7 +3214,7 @@ namespace MideTia
                 // Track 52 sends 0x33 as its track byte instead of its own value.
                 Byte[] setEsc = { 0x1b, 0x5E, track, 0x1f, 0x03, 0x00 };
                 if (track == 52)
-                    setEsc[2] = (byte)0x33;
+                    setEsc[2] = 0x33;
 
                 nameTrack = new Byte[GetNameMSR.Length + setEsc.Length];
                 nameTrack[0] = GetNameMSR[0];
@@ -3398,7 +3392,7 @@ namespace MideTia
                     }
                 }
                 return 0;
-            }));
+            });
 
             return ret;
         }
