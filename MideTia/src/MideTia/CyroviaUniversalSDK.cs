@@ -2135,12 +2135,12 @@ namespace MideTia
             {
                 // The extension is matched on an upper-cased copy so ".jpg" and ".JPG" both pick
                 // the JPEG decoder. Anything that is neither JPEG nor GIF is decoded as BMP.
-                String lower = fileName.ToUpper();
-                if (lower.Contains(".JPG") || lower.Contains(".JPEG"))
+                String upper = fileName.ToUpper();
+                if (upper.Contains(".JPG") || upper.Contains(".JPEG"))
                 {
                     imgID = BitmapDecoder.JpegDecoderId;
                 }
-                else if (lower.Contains(".GIF"))
+                else if (upper.Contains(".GIF"))
                 {
                     imgID = BitmapDecoder.GifDecoderId;
                 }
@@ -2252,7 +2252,7 @@ namespace MideTia
             // The percentage is mapped to a 0..255 threshold: level 50 gives 50*255/100 = 127. A
             // pixel prints white only when its blue, green and red channels are all above it; any
             // darker channel prints a dot.
-            int l = level * 255 / 100;
+            int threshold = level * 255 / 100;
             UInt32 dotIndex = 0;
             UInt32 writeOffset = 0;
             UInt32 numStrip = 0;
@@ -2299,7 +2299,7 @@ namespace MideTia
                             // red, and alpha is ignored.
                             dotIndex = 4 * (colIndex + width * (rowIndex + bitIndex));
 
-                            if (pixelImg[dotIndex] > l && pixelImg[dotIndex + 1] > l && pixelImg[dotIndex + 2] > l)
+                            if (pixelImg[dotIndex] > threshold && pixelImg[dotIndex + 1] > threshold && pixelImg[dotIndex + 2] > threshold)
                             {
                                 column_set[bitIndex] = 0x00;
                             }
@@ -2361,7 +2361,7 @@ namespace MideTia
         /// </summary>
         private int cmdGSV(Byte[] pixelImg, UInt32 width, UInt32 height, int alignment, int level)
         {
-            int l = level * 255 / 100;
+            int threshold = level * 255 / 100;
             UInt32 dotIndex = 0;
             UInt32 writeOffset = 0;
             UInt32 widthDiv = 0;
@@ -2391,7 +2391,7 @@ namespace MideTia
                 {
                     dotIndex = 4 * (colIndex + width * rowIndex);
 
-                    if (pixelImg[dotIndex] > l && pixelImg[dotIndex + 1] > l && pixelImg[dotIndex + 2] > l)
+                    if (pixelImg[dotIndex] > threshold && pixelImg[dotIndex + 1] > threshold && pixelImg[dotIndex + 2] > threshold)
                     {
                         lumi = 0x00;
                     }
@@ -2992,16 +2992,16 @@ namespace MideTia
                         });
                         if (true == _MsrTrack1)
                         {
-                            var hdsvc = getData[2] << 8;
-                            var hxc = hdsvc | getData[3];
+                            var shifted = getData[2] << 8;
+                            var combined = shifted | getData[3];
                             int x = getData.Length < 30 ? getData.Length - 2 : 28;
                             while (0 <= x && false == isStart1)
                             {
-                                hdsvc = hdsvc << 16;
-                                hxc = hdsvc | hxc >> 8;
+                                shifted = shifted << 16;
+                                combined = shifted | combined >> 8;
                                 for (int i = 0; i < newStartStringLength; i++)
                                 {
-                                    if ((newStartString[i + 2] != (byte)(hdsvc >> i * 8)) || (newStartString[i + 3] != (byte)(hxc >> (i * 8))))
+                                    if ((newStartString[i + 2] != (byte)(shifted >> i * 8)) || (newStartString[i + 3] != (byte)(combined >> (i * 8))))
                                     {
                                         break;
                                     }
@@ -3014,16 +3014,16 @@ namespace MideTia
 
                                 x = x - 2;
                             }
-                            hdsvc = getData[getData.Length - 4] << 8;
-                            hxc = hdsvc | getData[getData.Length - 3];
+                            shifted = getData[getData.Length - 4] << 8;
+                            combined = shifted | getData[getData.Length - 3];
                             x = getData.Length < 30 ? getData.Length - 2 : 28;
                             while (0 <= x && false == isEnd1)
                             {
-                                hdsvc = hdsvc << 16;
-                                hxc = hdsvc | hxc >> 8;
+                                shifted = shifted << 16;
+                                combined = shifted | combined >> 8;
                                 for (int i = 0; i < newEndStringLength; i++)
                                 {
-                                    if ((newEndString[i + 3] != (byte)(hdsvc >> i)) || (newEndString[i + 2] != (byte)(hxc >> i * 8)))
+                                    if ((newEndString[i + 3] != (byte)(shifted >> i)) || (newEndString[i + 2] != (byte)(combined >> i * 8)))
                                     {
                                         break;
                                     }
@@ -3039,16 +3039,16 @@ namespace MideTia
                         }
                         if (97 == _MsrMode || 98 == _MsrMode || 101 == _MsrMode || 102 == _MsrMode)
                         {
-                            var hdsvc = getData[2] << 8;
-                            var hxc = hdsvc | getData[3];
+                            var shifted = getData[2] << 8;
+                            var combined = shifted | getData[3];
                             int x = getData.Length < 30 ? getData.Length - 2 : 28;
                             while (0 <= x && false == isStart2)
                             {
-                                hdsvc = hdsvc << 16;
-                                hxc = hdsvc | hxc >> 8;
+                                shifted = shifted << 16;
+                                combined = shifted | combined >> 8;
                                 for (int i = 0; i < newStartStringLength; i++)
                                 {
-                                    if ((newStartString[i + 2] != (byte)(hdsvc >> i * 8)) || (newStartString[i + 3] != (byte)(hxc >> (i * 8))))
+                                    if ((newStartString[i + 2] != (byte)(shifted >> i * 8)) || (newStartString[i + 3] != (byte)(combined >> (i * 8))))
                                     {
                                         break;
                                     }
@@ -3061,16 +3061,16 @@ namespace MideTia
 
                                 x = x - 2;
                             }
-                            hdsvc = getData[2] << 8;
-                            hxc = hdsvc | getData[3];
+                            shifted = getData[2] << 8;
+                            combined = shifted | getData[3];
                             x = getData.Length < 30 ? getData.Length - 2 : 28;
                             while (0 <= x && false == isEnd2)
                             {
-                                hdsvc = hdsvc << 16;
-                                hxc = hdsvc | hxc >> 8;
+                                shifted = shifted << 16;
+                                combined = shifted | combined >> 8;
                                 for (int i = 0; i < newEndStringLength; i++)
                                 {
-                                    if ((newEndString[i + 2] != (byte)(hdsvc >> i)) || (newEndString[i + 3] != (byte)(hxc >> i * 8)))
+                                    if ((newEndString[i + 2] != (byte)(shifted >> i)) || (newEndString[i + 3] != (byte)(combined >> i * 8)))
                                     {
                                         break;
                                     }
@@ -3086,16 +3086,16 @@ namespace MideTia
                         }
                         if (98 == _MsrMode || 99 == _MsrMode || 102 == _MsrMode || 103 == _MsrMode)
                         {
-                            var hdsvc = getData[2] << 8;
-                            var hxc = hdsvc | getData[3];
+                            var shifted = getData[2] << 8;
+                            var combined = shifted | getData[3];
                             int x = getData.Length < 30 ? getData.Length - 2 : 28;
                             while (0 <= x && false == isStart3)
                             {
-                                hdsvc = hdsvc << 16;
-                                hxc = hdsvc | hxc >> 8;
+                                shifted = shifted << 16;
+                                combined = shifted | combined >> 8;
                                 for (int i = 0; i < newStartStringLength; i++)
                                 {
-                                    if ((newStartString[i + 2] != (byte)(hdsvc >> i * 8)) || (newStartString[i + 3] != (byte)(hxc >> (i * 8))))
+                                    if ((newStartString[i + 2] != (byte)(shifted >> i * 8)) || (newStartString[i + 3] != (byte)(combined >> (i * 8))))
                                     {
                                         break;
                                     }
@@ -3108,16 +3108,16 @@ namespace MideTia
 
                                 x = x - 2;
                             }
-                            hdsvc = getData[getData.Length - 4] << 8;
-                            hxc = hdsvc | getData[getData.Length - 3];
+                            shifted = getData[getData.Length - 4] << 8;
+                            combined = shifted | getData[getData.Length - 3];
                             x = getData.Length < 30 ? getData.Length - 2 : 28;
                             while (0 <= x && false == isEnd3)
                             {
-                                hdsvc = hdsvc << 16;
-                                hxc = hdsvc | hxc >> 8;
+                                shifted = shifted << 16;
+                                combined = shifted | combined >> 8;
                                 for (int i = 0; i < newEndStringLength; i++)
                                 {
-                                    if ((newEndString[i + 2] != (byte)(hdsvc >> i)) || (newEndString[i + 3] != (byte)(hxc >> i * 8)))
+                                    if ((newEndString[i + 2] != (byte)(shifted >> i)) || (newEndString[i + 3] != (byte)(combined >> i * 8)))
                                     {
                                         break;
                                     }
