@@ -54,14 +54,14 @@ namespace PelteTec.Content
             int _iRetVal = await _CyroviaUniversalSDK.ConnectToPrinterAsync(PortName.Text);
             if (0 != _iRetVal)
             {
-                MessageDialog SelectCharacterSetDialog = new MessageDialog("Failed to connect printer.");
+                MessageDialog dialog = new MessageDialog("Failed to connect printer.");
                 // The dialog is not awaited, so the handler returns while it is still open.
-                var result = SelectCharacterSetDialog.ShowAsync();
+                _ = dialog.ShowAsync();
             }
             else
             {
-                MessageDialog SelectCharacterSetDialog = new MessageDialog("Success to connect printer");
-                var result = SelectCharacterSetDialog.ShowAsync();
+                MessageDialog dialog = new MessageDialog("Success to connect printer");
+                _ = dialog.ShowAsync();
                 // Other pages read this flag in their constructors to decide whether they take the
                 // shared SDK instance.
                 MainPage._ConnectedPrinter = true;
@@ -96,7 +96,7 @@ namespace PelteTec.Content
             catch (Exception exception)
             {
                 var alert = new MessageDialog(exception.Message);
-                var result = alert.ShowAsync();
+                _ = alert.ShowAsync();
             }
         }
 

@@ -31,8 +31,8 @@ namespace PelteTec.Content
             }
             else
             {
-                MessageDialog SelectCharacterSetDialog = new MessageDialog("First connect to the printer.");
-                var result = SelectCharacterSetDialog.ShowAsync();
+                MessageDialog dialog = new MessageDialog("First connect to the printer.");
+                _ = dialog.ShowAsync();
                 IsEnabled = false;
             }
         }
@@ -68,8 +68,8 @@ namespace PelteTec.Content
                 // whatever the buffers hold.
                 if( -603 == iRetVal)
                 {
-                    MessageDialog SelectCharacterSetDialog = new MessageDialog("MSR DATA EMPTY");
-                    var result = SelectCharacterSetDialog.ShowAsync();
+                    MessageDialog dialog = new MessageDialog("MSR DATA EMPTY");
+                    _ = dialog.ShowAsync();
                     return;
                 }
 
@@ -86,7 +86,7 @@ namespace PelteTec.Content
             catch(Exception exception)
             {
                 var alert = new MessageDialog(exception.Message);
-                var result = alert.ShowAsync();
+                _ = alert.ShowAsync();
             }
         }
 

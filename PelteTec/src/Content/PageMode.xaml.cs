@@ -29,8 +29,8 @@ namespace PelteTec.Content
             }
             else
             {
-                MessageDialog SelectCharacterSetDialog = new MessageDialog("First connect to the printer.");
-                var result = SelectCharacterSetDialog.ShowAsync();
+                MessageDialog dialog = new MessageDialog("First connect to the printer.");
+                _ = dialog.ShowAsync();
                 IsEnabled = false;
             }
         }

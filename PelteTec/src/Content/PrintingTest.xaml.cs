@@ -42,7 +42,7 @@ namespace PelteTec.Content
                 var pop = new MessageDialog("First connect to the printer.");
                 // The dialog is started but not awaited, so the constructor finishes while the
                 // message is still on screen.
-                var ign = pop.ShowAsync();
+                _ = pop.ShowAsync();
                 IsEnabled = false;
             }
         }
@@ -224,7 +224,7 @@ namespace PelteTec.Content
 
             // 20 is passed to the read along with the three command bytes. A null result shows no
             // dialog at all.
-            byte[] result = await _CyroviaUniversalSDK.DirectIOAsync(writeData, (uint)20);
+            byte[] result = await _CyroviaUniversalSDK.DirectIOAsync(writeData, 20);
 
             if (result != null)
             {
@@ -232,7 +232,7 @@ namespace PelteTec.Content
                 // 20-byte reply gives 18 bytes of text. A reply shorter than 2 bytes makes the
                 // count negative and GetString throws.
                 var dialog1 = new MessageDialog(System.Text.Encoding.UTF8.GetString(result, 1, result.Length - 2));
-                var ign1 = dialog1.ShowAsync();
+                _ = dialog1.ShowAsync();
             }
 
         }
@@ -291,7 +291,7 @@ namespace PelteTec.Content
             }
 
             var pop1 = new MessageDialog(str);
-            var ign1 = pop1.ShowAsync();
+            _ = pop1.ShowAsync();
         }
 
         //Image Print Button
@@ -321,19 +321,19 @@ namespace PelteTec.Content
                     if (result != 0)
                     {
                         var pop = new MessageDialog("Failed to print image.");
-                        var ign = pop.ShowAsync();
+                        _ = pop.ShowAsync();
                     }
                 }
                 catch (Exception exp)
                 {
                     var pop = new MessageDialog(exp.Message);
-                    var ign = pop.ShowAsync();
+                    _ = pop.ShowAsync();
                 }
             }
             else
             {
                 var pop = new MessageDialog("Failed to open the image.");
-                var ign = pop.ShowAsync();
+                _ = pop.ShowAsync();
             }
         }
 
